@@ -84,7 +84,7 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.IOPortModule
                 foreach (BatteryPortData l in par)
                 {
                     DateTime nowtime = Convert.ToDateTime(l.timestamp);
-                    if (l.powerMode == PowerMode.DCMode)
+                    if (l.powerMode == PowerMode.DC)
                     {
                         // A DC record closes any open span, and the DC record itself never opens
                         // one.
