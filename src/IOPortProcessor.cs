@@ -155,9 +155,9 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.IOPortModule
                     // We know now that the correct device arrival/removal pairs were found in which the device removal event
                     //      came after the device arrival event.
                     USBDeviceInfo item = null;
-                    // Only a port named exactly "NA" skips the mapping lookup and uses the
-                    // deviceID as the name.
-                    if (record.port.Equals("NA"))
+                    // NA ports (NA-HDMI, NA-Display, NA-Lan) skip the mapping lookup and use
+                    // the deviceID as the name.
+                    if (record.port.Contains("NA"))
                     {
                         item = new USBDeviceInfo();
                         item.Name = record.deviceID;
@@ -500,10 +500,9 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.IOPortModule
         }
         public List<PortInfo> GetPortFromList(PortRecord item, List<PortInfo> templist)
         {
-            if (templist == null || templist.Count == 0)
+            if (templist == null)
             {
-                // A null or empty list comes back unchanged, so nothing is ever added to an empty
-                // list.
+                // A null list comes back unchanged; an empty list takes its first entry.
                 return templist;
             }
             List<PortInfo> retval = templist;
