@@ -1,7 +1,6 @@
 // Stand-in for WMI (System.Management), whose searcher throws NotImplementedException under Mono.
 // The host's side fills the table of instances per class with SetInstances; a query returns the
 // instances of the class named after FROM.
-using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -12,10 +11,7 @@ namespace System.Management
     {
         public ManagementScope(string path)
         {
-            Path = path;
         }
-
-        public string Path { get; private set; }
     }
 
     public sealed class ObjectQuery
