@@ -381,6 +381,7 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.IOPortModule
             if (RenameIntermediateDataFile())
             {
                 Dictionary<string, List<PortRecord>> DayMap = new Dictionary<string, List<PortRecord>>();
+                Dictionary<string, PortRecord> lastRecord = new Dictionary<string, PortRecord>();
                 List<PortRecord> templist = LoadRawData();
                 if (templist != null && templist.Count > 0)
                 {
@@ -400,6 +401,14 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.IOPortModule
                             dayrecord.Add(record);
                             DayMap.Add(tempday, dayrecord);
                         }
+                        // A removal whose port was last seen arriving on an earlier day takes that
+                        // arrival into its own day, so a connection across midnight is still paired.
+                        PortRecord arrival;
+                        if (record.action.Equals("0") && lastRecord.TryGetValue(record.port, out arrival) && arrival.action.Equals("1") && !arrival.timestamp.StartsWith(tempday))
+                        {
+                            DayMap[tempday].Add(arrival);
+                        }
+                        lastRecord[record.port] = record;
                     }
                 }
                 if (DayMap != null && DayMap.Count >= 0)

@@ -37,6 +37,7 @@ namespace IOPortModule.Tests
             {
                 day1 + "T10:00:00,1,2,USB,VID_046D&PID_C52B", day1 + "T10:10:00,0,2,USB,VID_046D&PID_C52B",
                 day1 + "T11:00:00,1,4,USB,VID_0781&PID_5567", day1 + "T11:00:30,0,4,USB,VID_0781&PID_5567",
+                day1 + "T23:50:00,1,3,USB,VID_0781&PID_5567", day2 + "T00:20:00,0,3,USB,VID_0781&PID_5567",
                 day2 + @"T09:00:00,1,NA-HDMI,HDMI,DISPLAY\GSM5B7F", day2 + @"T10:00:00,0,NA-HDMI,HDMI,DISPLAY\GSM5B7F",
                 day2 + "T12:00:00,1,NA-Lan,Lan,Ethernet", day2 + "T12:05:00,0,NA-Lan,Lan,Ethernet"
             });
@@ -51,6 +52,7 @@ namespace IOPortModule.Tests
                 "{\"count\":1,\"deviceType\":\"USB\",\"duration\":\"00:00:10:00\",\"port\":\"2\",\"device_list\":[{\"count\":1,\"description\":\"Unifying receiver\",\"duration\":\"00:00:10:00\",\"name\":\"Receiver\",\"type\":\"Mouse\"}]}," +
                 "{\"count\":1,\"deviceType\":\"USB\",\"duration\":\"00:00:00:30\",\"port\":\"4\",\"device_list\":[{\"count\":1,\"description\":\"unknown\",\"duration\":\"00:00:00:30\",\"name\":\"unknown\",\"type\":\"unknown\"}]}]}," +
                 "{\"timestamp\":\"" + day2 + "\",\"port_list\":[" +
+                "{\"count\":1,\"deviceType\":\"USB\",\"duration\":\"00:00:30:00\",\"port\":\"3\",\"device_list\":[{\"count\":1,\"description\":\"unknown\",\"duration\":\"00:00:30:00\",\"name\":\"unknown\",\"type\":\"unknown\"}]}," +
                 "{\"count\":1,\"deviceType\":\"HDMI\",\"duration\":\"00:01:00:00\",\"port\":\"NA\",\"device_list\":[{\"count\":1,\"description\":\"\",\"duration\":\"00:01:00:00\",\"name\":\"DISPLAY\\\\GSM5B7F\",\"type\":\"\"}]}," +
                 "{\"count\":1,\"deviceType\":\"Lan\",\"duration\":\"00:00:05:00\",\"port\":\"NA\",\"device_list\":[{\"count\":1,\"description\":\"\",\"duration\":\"00:00:05:00\",\"name\":\"Ethernet\",\"type\":\"\"}]}]}," +
                 "{\"timestamp\":\"" + today + "\",\"port_list\":[{\"count\":2,\"deviceType\":\"DC-in\",\"duration\":\"00:30:00\",\"port\":\"NA\",\"device_list\":[]}]}]}",
