@@ -81,6 +81,7 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.IOPortModule
         public PortInfo()
         {
             Port = string.Empty;
+            PortDuration = string.Empty;
             Type = string.Empty;
             Count = 0;
             Duration = new TimeSpan(0);
