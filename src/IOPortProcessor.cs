@@ -615,13 +615,14 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.IOPortModule
                 ManagementScope ms = new ManagementScope(@"\\.\ROOT\WMI");
                 ObjectQuery objectQuery = new ObjectQuery("SELECT * FROM WmiMonitorConnectionParams");
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher(ms, objectQuery);
+                ManagementObjectCollection moc = null;
                 try
                 {
                     // The lock stops two concurrent scans from both seeing the same change against
                     // the stored flags and writing it twice.
                     lock (lockRecordHDMIActivity)
                     {
-                        ManagementObjectCollection moc = searcher.Get();
+                        moc = searcher.Get();
                         bool bPluginHdmiTemp = false;
                         bool bPluginDisplayTemp = false;
                         foreach (ManagementObject item in moc)
@@ -640,6 +641,7 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.IOPortModule
                                 mInstanceNameDisplay = item["InstanceName"].ToString();
                             }
                             Logger.Log(Logger.LogSeverity.Info, string.Format("RecordHDMIActivityAsync VideoOutputTechnology = {0}", item["VideoOutputTechnology"]));
+                            item.Dispose();
                         }
                         Logger.Log(Logger.LogSeverity.Info, string.Format("RecordHDMIActivityAsync bPluginHdmi = {0}, bPluginDisplay = {1}", bPluginHdmi, bPluginDisplay));
                         // Only a change in connected state is written, so repeated notifications
@@ -667,7 +669,9 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.IOPortModule
                 }
                 finally
                 {
-                    // The searcher is disposed whether the query succeeded or threw.
+                    // The results and the searcher are disposed whether the query succeeded or threw.
+                    if (moc != null)
+                        moc.Dispose();
                     if (searcher != null)
                         searcher.Dispose();
                 }

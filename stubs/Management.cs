@@ -24,7 +24,7 @@ namespace System.Management
         public string QueryString { get; private set; }
     }
 
-    public sealed class ManagementObject
+    public sealed class ManagementObject : IDisposable
     {
         private readonly IDictionary<string, object> properties;
 
@@ -37,12 +37,20 @@ namespace System.Management
         {
             get { return properties[propertyName]; }
         }
+
+        public void Dispose()
+        {
+        }
     }
 
-    public sealed class ManagementObjectCollection : ReadOnlyCollection<ManagementObject>
+    public sealed class ManagementObjectCollection : ReadOnlyCollection<ManagementObject>, IDisposable
     {
         internal ManagementObjectCollection(IList<ManagementObject> list)
             : base(list)
+        {
+        }
+
+        public void Dispose()
         {
         }
     }
