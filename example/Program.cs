@@ -1,4 +1,4 @@
-// The start: does the DMCore host's part for IOPortModule. It attaches the module to the window
+// Does the DMCore host's part for IOPortModule. It attaches the module to the window
 // stand-in, turns each line of standard input into a notification or a report request, and
 // detaches the module at the end of input.
 using BelreNia.DMCore;

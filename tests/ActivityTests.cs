@@ -9,7 +9,7 @@ using Xunit;
 namespace IOPortModule.Tests
 {
     /// <summary>
-    /// Jobs 1 to 4: notifications from the window, and the LAN state, written as records.
+    /// Notifications from the window, and the LAN state, written as records.
     /// </summary>
     public sealed class ActivityTests : IClassFixture<WorkingFolder>
     {

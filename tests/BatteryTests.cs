@@ -6,7 +6,7 @@ using Xunit;
 namespace IOPortModule.Tests
 {
     /// <summary>
-    /// Job 6: AC time from the Power Manager logs.
+    /// AC time from the Power Manager logs.
     /// </summary>
     public sealed class BatteryTests : IClassFixture<WorkingFolder>
     {

@@ -11,7 +11,7 @@ using Xunit;
 namespace IOPortModule.Tests
 {
     /// <summary>
-    /// Jobs 5 and 7: the port usage report and the per-port tally.
+    /// The port usage report and the per-port tally.
     /// </summary>
     public sealed class ReportTests : IClassFixture<WorkingFolder>
     {
