@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 namespace Evritra.Modern.Plugins.BelreNia.Modules.IOPortModule
 {
     /// <summary>
-    /// Constain device events notification value, and guid
+    /// Contains the device event notification values and the broadcast structure
     /// </summary>
     internal sealed class DeviceNotification
     {

@@ -170,40 +170,40 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.IOPortModule
                     bool bMerge = false;
                     if (retVar.Count > 0)
                     {
-                        foreach (InsertDeviceInfo tempinedetailed in retVar)
+                        foreach (InsertDeviceInfo deviceInfo in retVar)
                         {
-                            if (tempinedetailed.DeviceId == record.deviceID)
+                            if (deviceInfo.DeviceId == record.deviceID)
                             {
                                 bMerge = true;
-                                tempinedetailed.Count++;
-                                tempinedetailed.Duration = tempinedetailed.Duration + duration;
+                                deviceInfo.Count++;
+                                deviceInfo.Duration = deviceInfo.Duration + duration;
                                 // "dd" pads days to at least two digits, so 1 day 2 h 3 min 4 s
                                 // gives "01:02:03:04".
-                                tempinedetailed.DeviceDuration = tempinedetailed.Duration.ToString("dd\\:hh\\:mm\\:ss", culture);
+                                deviceInfo.DeviceDuration = deviceInfo.Duration.ToString("dd\\:hh\\:mm\\:ss", culture);
                                 break;
                             }
                         }
                     }
                     if (!bMerge)
                     {
-                        InsertDeviceInfo tempinedetailed = new InsertDeviceInfo();
-                        tempinedetailed.DeviceId = record.deviceID;
-                        tempinedetailed.Count = 1;
-                        tempinedetailed.Duration = duration;
-                        tempinedetailed.DeviceDuration = duration.ToString("dd\\:hh\\:mm\\:ss", culture);
+                        InsertDeviceInfo deviceInfo = new InsertDeviceInfo();
+                        deviceInfo.DeviceId = record.deviceID;
+                        deviceInfo.Count = 1;
+                        deviceInfo.Duration = duration;
+                        deviceInfo.DeviceDuration = duration.ToString("dd\\:hh\\:mm\\:ss", culture);
                         if (item != null)
                         {
-                            tempinedetailed.Name = item.Name;
-                            tempinedetailed.Description = item.Description;
-                            tempinedetailed.Type = item.Type;
+                            deviceInfo.Name = item.Name;
+                            deviceInfo.Description = item.Description;
+                            deviceInfo.Type = item.Type;
                         }
                         else
                         {
-                            tempinedetailed.Name = "unknown";
-                            tempinedetailed.Description = "unknown";
-                            tempinedetailed.Type = "unknown";
+                            deviceInfo.Name = "unknown";
+                            deviceInfo.Description = "unknown";
+                            deviceInfo.Type = "unknown";
                         }
-                        retVar.Add(tempinedetailed);
+                        retVar.Add(deviceInfo);
                     }
                     temptimestamp = string.Empty;
                 }
@@ -331,8 +331,8 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.IOPortModule
             {
                 startTime = lastTime.ToString("yyyy-MM-ddTHH:mm:ss");
             }
-            ParseBatteryData batPaser = new ParseBatteryData();
-            bat = batPaser.GetBatteryData(startTime);
+            ParseBatteryData batteryParser = new ParseBatteryData();
+            bat = batteryParser.GetBatteryData(startTime);
             CombineBatteryAndPortData(bat, ref par);
         }
         /// <summary>
@@ -352,15 +352,15 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.IOPortModule
                     temport.PortDuration = batKey.Value.duration;
                     temport.Count = batKey.Value.nCount;
                     temport.Type = "DC-in";
-                    foreach (var poritKey in port)
+                    foreach (var portDay in port)
                     {
                         // A battery entry joins a day only when its key equals that day's
                         // Timestamp string exactly. Otherwise a new day holding only the DC-in
                         // entry is added.
-                        if (batKey.Key == poritKey.Timestamp)
+                        if (batKey.Key == portDay.Timestamp)
                         {
                             isCombine = true;
-                            poritKey.Portlist.Add(temport);
+                            portDay.Portlist.Add(temport);
                             break;
                         }
                     }
@@ -442,9 +442,9 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.IOPortModule
                 if (retValue != null && retValue.Count >= 0)
                 {
                     var ret = new IOPortData { PortDevices = retValue.ToArray() };
-                    string temp2 = Serializers.JsonSerializer.Serialize(ret);
+                    string json = Serializers.JsonSerializer.Serialize(ret);
                     Dictionary<string, string> eventAttributes = new Dictionary<string, string>();
-                    string val = SystemUtilities.CreateDataBlob(temp2);
+                    string val = SystemUtilities.CreateDataBlob(json);
                     eventAttributes[IOPortProcessorConstants.PortUsageBlob] = val;
 
                     DeviceMetricsEvent evt = new DeviceMetricsEvent(IOPortProcessorConstants.Category, IOPortProcessorConstants.Subcategory, IOPortProcessorConstants.PortUsageEventName, eventAttributes);
@@ -474,26 +474,26 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.IOPortModule
             Dictionary<string, List<PortInfo>> PortUsage = new Dictionary<string, List<PortInfo>>();
             foreach (var usage in data)
             {
-                List<PortInfo> PortInfo = usage.Value;
+                List<PortInfo> ports = usage.Value;
                 // Entries with zero Duration or zero Count are dropped after their PortDuration is
                 // formatted. Days left empty are omitted. The lists passed in are changed in
                 // place.
-                for (var index = 0; index < PortInfo.Count; index++)
+                for (var index = 0; index < ports.Count; index++)
                 {
-                    PortInfo[index].PortDuration = PortInfo[index].Duration.ToString("dd\\:hh\\:mm\\:ss", culture);
-                    if (PortInfo[index].Duration == temp || PortInfo[index].Count == 0)
+                    ports[index].PortDuration = ports[index].Duration.ToString("dd\\:hh\\:mm\\:ss", culture);
+                    if (ports[index].Duration == temp || ports[index].Count == 0)
                     {
                         // Removing shifts later items down one place, so index-- revisits the same
                         // position and the next item is not skipped.
-                        PortInfo.Remove(PortInfo[index]);
+                        ports.Remove(ports[index]);
                         index--;
                     }
                 }
-                if (PortInfo.Count == 0)
+                if (ports.Count == 0)
                 {
                     continue;
                 }
-                PortUsage[usage.Key] = PortInfo;
+                PortUsage[usage.Key] = ports;
             }
             List<PortDeviceInfo> Port = new List<PortDeviceInfo>();
             foreach (var value in PortUsage)
