@@ -2,7 +2,6 @@ using Evritra.Modern.Utilities.Services.Logging;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using static Evritra.Modern.Utilities.Services.Logging.Logger;
 
 namespace Evritra.Modern.Plugins.BelreNia.Modules.IOPortModule
@@ -186,7 +185,7 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.IOPortModule
                     string[] arrayLog = strPortData.Split(',');
                     // Only the first three fields are read, but records with fewer than ten fields
                     // are skipped.
-                    if (arrayLog.Count() >= 10)
+                    if (arrayLog.Length >= 10)
                     {
                         try
                         {
@@ -197,15 +196,12 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.IOPortModule
                                 continue;
                             }
                             BatteryPortData re = new BatteryPortData();
-                            {
-                                re.timestamp = strday + "T" + arrayLog[0].Substring(0, 8);
-                                // The event code is the single character at index 9, so only codes
-                                // 0 to 9 can be read. Enum.ToObject does not reject undefined
-                                // numbers.
-                                re.batteryEvent = (BatteryEvent)Enum.ToObject(typeof(BatteryEvent), Convert.ToInt32(arrayLog[0].Substring(9, 1)));
-                                re.chargeStatus = (ChargeStatus)Enum.ToObject(typeof(ChargeStatus), Convert.ToInt32(arrayLog[1]));
-                                re.powerMode = (PowerMode)Enum.ToObject(typeof(PowerMode), Convert.ToInt32(arrayLog[2]));
-                            };
+                            re.timestamp = strday + "T" + arrayLog[0].Substring(0, 8);
+                            // The event code is the single character at index 9, so only codes
+                            // 0 to 9 can be read. A cast does not reject undefined numbers.
+                            re.batteryEvent = (BatteryEvent)Convert.ToInt32(arrayLog[0].Substring(9, 1));
+                            re.chargeStatus = (ChargeStatus)Convert.ToInt32(arrayLog[1]);
+                            re.powerMode = (PowerMode)Convert.ToInt32(arrayLog[2]);
 
                             if (alllist.ContainsKey(strday))
                             {
@@ -248,7 +244,7 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.IOPortModule
                 if (Directory.Exists(BatteryLogsLocation))
                 {
                     string[] logs = Directory.GetFiles(BatteryLogsLocation, BatteryLogFileSuffix);
-                    if (logs.Count() > 0)
+                    if (logs.Length > 0)
                     {
                         List<string> reads = new List<string>();
                         string relate = string.Format("[{0}]", start.Substring(0, 10));//eg: [2017-07-01]
