@@ -11,7 +11,6 @@ using System.Data;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
-using System.Linq;
 using System.Management;
 using System.Net.NetworkInformation;
 using System.Reflection;
@@ -321,7 +320,7 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.IOPortModule
             Dictionary<string, BatteryPortData> bat;
 
             // read for 1 day data:
-            DateTime temp = System.DateTime.Now;
+            DateTime temp = DateTime.Now;
 
             temp = temp.AddDays(-1);
             startTime = temp.ToString("yyyy-MM-ddTHH:mm:ss");
@@ -514,7 +513,6 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.IOPortModule
                 // A null list comes back unchanged; an empty list takes its first entry.
                 return templist;
             }
-            List<PortInfo> retval = templist;
             PortInfo temp = new PortInfo();
             bool ishave = false;
             foreach (var k in templist)
@@ -535,7 +533,7 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.IOPortModule
                 // The matched entry is taken out and re-added at the end. An arrival restarts
                 // InsertTime. A removal adds one to Count and the time since InsertTime to
                 // Duration.
-                retval.Remove(temp);
+                templist.Remove(temp);
                 if (item.action.Equals("1"))
                 {
                     value.InsertTime = tempInstallTime;
@@ -556,9 +554,9 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.IOPortModule
                     value.InsertTime = tempInstallTime;
                 }
             }
-            retval.Add(value);
+            templist.Add(value);
 
-            return retval;
+            return templist;
         }
         public List<PortRecord> LoadRawData()
         {
@@ -579,7 +577,7 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.IOPortModule
                         string[] strarray = data.Split(',');
                         // A line must split into exactly five fields (timestamp, action, port,
                         // type, deviceID), so a value containing a comma drops the whole line.
-                        if (strarray.Count<string>() == 5)
+                        if (strarray.Length == 5)
                         {
                             PortRecord pt = new PortRecord();
                             pt.timestamp = strarray[0];
@@ -743,7 +741,7 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.IOPortModule
             {
                 return;
             }
-            if (string.IsNullOrWhiteSpace(deviceDataName) || string.IsNullOrEmpty(deviceDataName))
+            if (string.IsNullOrWhiteSpace(deviceDataName))
             {
                 return;
             }
