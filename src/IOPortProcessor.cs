@@ -400,8 +400,9 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.IOPortModule
                             dayrecord.Add(record);
                             DayMap.Add(tempday, dayrecord);
                         }
-                        // A removal whose port was last seen arriving on an earlier day takes that
-                        // arrival into its own day, so a connection across midnight is still paired.
+                        // A removal whose port was last seen arriving on an earlier day takes
+                        // that arrival into its own day, so a connection across midnight is still
+                        // paired.
                         PortRecord arrival;
                         if (record.action.Equals("0") && lastRecord.TryGetValue(record.port, out arrival) && arrival.action.Equals("1") && !arrival.timestamp.StartsWith(tempday))
                         {
@@ -667,7 +668,8 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.IOPortModule
                 }
                 finally
                 {
-                    // The results and the searcher are disposed whether the query succeeded or threw.
+                    // The results and the searcher are disposed whether the query succeeded or
+                    // threw.
                     if (moc != null)
                         moc.Dispose();
                     if (searcher != null)
